@@ -246,6 +246,7 @@ class Wnd {
 			if(ic==null) return null;
 			MemoryStream ms = new MemoryStream();
 			ic.ToBitmap().Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+			ms.Position = 0;
 			var bmpi = new System.Windows.Media.Imaging.BitmapImage();
 			// OnLoad makes the image read the whole stream at EndInit, so it does not depend on
 			// the stream afterwards.
