@@ -524,9 +524,9 @@ namespace WindowsManager
             if (e.Key == Key.Return)
             {
                 var text = sender as TextBox;
-                // An empty box becomes "0" before writing back. This also applies to the title
-                // box, which shares this handler.
-                if (text.Text == String.Empty)
+                // An empty number box becomes "0" before writing back; the title box, which shares
+                // this handler, writes an empty title as it is.
+                if (text.Text == String.Empty && text != txtTitle)
                     text.Text = "0";
                 // OldText is updated first, so losing focus afterwards does not revert the value
                 // that was just confirmed.
