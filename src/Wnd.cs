@@ -71,7 +71,9 @@ class Wnd {
 	[DllImport("User32.dll",EntryPoint="SetWindowPos")] private static extern int SetWindowPos(IntPtr hdl, IntPtr prehdl,int x,int y,int width,int height,SetWndPosOptions flag);
 	[DllImport("User32.dll",EntryPoint="GetLayeredWindowAttributes")] private static extern int GetLayeredWindowAttributes(IntPtr hdl, out UInt32 colorkey, out Byte opacity, out LayeringOptions flg);
 	[DllImport("User32.dll",EntryPoint="SetLayeredWindowAttributes")] private static extern int SetLayeredWindowAttributes(IntPtr hdl,UInt32 colorkey,Byte opacity, LayeringOptions flg);
-	[DllImport("User32.dll",EntryPoint="SetWindowLongPtr")] private static extern IntPtr SetWindowLongPtr(IntPtr hdl, SetTargets setoption, IntPtr newvalue);
+	[DllImport("User32.dll",EntryPoint="SetWindowLongPtr",SetLastError=true)] private static extern IntPtr SetWindowLongPtr(IntPtr hdl, SetTargets setoption, IntPtr newvalue);
+	// 32-bit user32 has no SetWindowLongPtr entry point.
+	[DllImport("User32.dll",EntryPoint="SetWindowLong",SetLastError=true)] private static extern IntPtr SetWindowLong(IntPtr hdl, SetTargets setoption, IntPtr newvalue);
 	
 	[DllImport("User32.dll",EntryPoint="SendNotifyMessage")] private static extern int SendNotifyMessage(IntPtr h, UInt32 msg, IntPtr w, IntPtr l);
 	[DllImport("User32.dll",EntryPoint="IsWindow")] private static extern int IsWindow(IntPtr hdl);
@@ -134,7 +136,7 @@ class Wnd {
 		get { try {
 			// Any failure, such as a process that has exited or cannot be opened, gives an empty
 			// string.
-			System.Diagnostics.Process p = System.Diagnostics.Process.GetProcessById(this.ProcessID);
+			using(System.Diagnostics.Process p = System.Diagnostics.Process.GetProcessById(this.ProcessID))
 			return p.MainModule.FileName;
 		} catch { return String.Empty; } }
 	}
@@ -178,8 +180,8 @@ class Wnd {
 				case WndShowStat.Max: if(ShowStatus!=WndShowStat.Max) ShowWindow(Handle,showflag.SW_MAXIMIZE); break;
 				// Minimizes without activating the window.
 				case WndShowStat.Min: if(ShowStatus!=WndShowStat.Min) ShowWindow(Handle,showflag.SW_SHOWMINNOACTIVE); break;
-				// SW_SHOWDEFAULT is used to bring the window back from maximized or minimized.
-				case WndShowStat.Norm: if(ShowStatus!=WndShowStat.Norm) ShowWindow(Handle,showflag.SW_SHOWDEFAULT); break;
+				// SW_RESTORE brings the window back from maximized or minimized.
+				case WndShowStat.Norm: if(ShowStatus!=WndShowStat.Norm) ShowWindow(Handle,showflag.SW_RESTORE); break;
 			}
 		}
 	}
@@ -231,9 +233,10 @@ class Wnd {
 			// The layered style has to be on the extended style before SetLayeredWindowAttributes
 			// has any effect, so it is added first and the whole style written back.
 			if(!wi.exstyle.HasFlag(WindowsExtendedStyle.WS_EX_LAYERED)) wi.exstyle = wi.exstyle | WindowsExtendedStyle.WS_EX_LAYERED;
-			// A zero return stops here so the alpha is never applied to a window whose style could
-			// not be written.
-			if(SetWindowLongPtr(Handle,SetTargets.GWL_EXSTYLE, new IntPtr((Int32)wi.exstyle))==IntPtr.Zero) return;
+			// A zero return with an error set stops here so the alpha is never applied to a window
+			// whose style could not be written; zero alone is an old style of zero.
+			IntPtr newstyle = new IntPtr((Int32)wi.exstyle);
+			if((IntPtr.Size==8 ? SetWindowLongPtr(Handle,SetTargets.GWL_EXSTYLE,newstyle) : SetWindowLong(Handle,SetTargets.GWL_EXSTYLE,newstyle))==IntPtr.Zero && Marshal.GetLastWin32Error()!=0) return;
 			// The alpha byte is 255 minus the percentage scaled to 0..255 with integer division,
 			// e.g. value 50 gives 255*50/100 = 127 and alpha 128.
 			SetLayeredWindowAttributes(Handle,(UInt32)0,(Byte)((255-(Int32)(255*value/100))),LayeringOptions.LWA_ALPHA);
@@ -245,7 +248,7 @@ class Wnd {
 			System.Drawing.Icon ic = System.Drawing.Icon.ExtractAssociatedIcon(this.ModuleFileName);
 			if(ic==null) return null;
 			MemoryStream ms = new MemoryStream();
-			ic.ToBitmap().Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+			using(ic) using(System.Drawing.Bitmap bmp = ic.ToBitmap()) bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
 			ms.Position = 0;
 			var bmpi = new System.Windows.Media.Imaging.BitmapImage();
 			// OnLoad makes the image read the whole stream at EndInit, so it does not depend on
@@ -292,37 +295,37 @@ class Wnd {
 	}
 	// 窗口扩展样式查询表。（用if(!(value.exstyle&WindowsExtendedStyle.xxx==WindowsExtendedStyle.xxx))==0）来判断某样式是否存在
 	[Flags]
-	private enum WindowsExtendedStyle : long {
-		WS_EX_ACCEPTFILES       = 0x00000010L,
-		WS_EX_APPWINDOW         = 0x00040000L,
-		WS_EX_CLIENTEDGE        = 0x00000200L,
-		WS_EX_COMPOSITED        = 0x02000000L,
-		WS_EX_CONTEXTHELP       = 0x00000400L,
-		WS_EX_CONTROLPARENT     = 0x00010000L,
-		WS_EX_DLGMODALFRAME     = 0x00000001L,
+	private enum WindowsExtendedStyle : uint {
+		WS_EX_ACCEPTFILES       = 0x00000010,
+		WS_EX_APPWINDOW         = 0x00040000,
+		WS_EX_CLIENTEDGE        = 0x00000200,
+		WS_EX_COMPOSITED        = 0x02000000,
+		WS_EX_CONTEXTHELP       = 0x00000400,
+		WS_EX_CONTROLPARENT     = 0x00010000,
+		WS_EX_DLGMODALFRAME     = 0x00000001,
 		WS_EX_LAYERED           = 0x00080000,
-		WS_EX_LAYOUTRTL         = 0x00400000L,
+		WS_EX_LAYOUTRTL         = 0x00400000,
 		/// <summary>
 		/// Zero-valued members like this one always test as present with HasFlag.
 		/// </summary>
-		WS_EX_LEFT              = 0x00000000L,
-		WS_EX_LEFTSCROLLBAR     = 0x00004000L,
-		WS_EX_LTRREADING        = 0x00000000L,
-		WS_EX_MDICHILD          = 0x00000040L,
-		WS_EX_NOACTIVATE        = 0x08000000L,
-		WS_EX_NOINHERITLAYOUT   = 0x00100000L,
-		WS_EX_NOPARENTNOTIFY    = 0x00000004L,
-		WS_EX_NOREDIRECTIONBITMAP=0x00200000L,
+		WS_EX_LEFT              = 0x00000000,
+		WS_EX_LEFTSCROLLBAR     = 0x00004000,
+		WS_EX_LTRREADING        = 0x00000000,
+		WS_EX_MDICHILD          = 0x00000040,
+		WS_EX_NOACTIVATE        = 0x08000000,
+		WS_EX_NOINHERITLAYOUT   = 0x00100000,
+		WS_EX_NOPARENTNOTIFY    = 0x00000004,
+		WS_EX_NOREDIRECTIONBITMAP=0x00200000,
 		WS_EX_OVERLAPPEDWINDOW  = (WS_EX_WINDOWEDGE | WS_EX_CLIENTEDGE),
 		WS_EX_PALETTEWINDOW     = (WS_EX_WINDOWEDGE | WS_EX_TOOLWINDOW | WS_EX_TOPMOST),
-		WS_EX_RIGHT             = 0x00001000L,
-		WS_EX_RIGHTSCROLLBAR    = 0x00000000L,
-		WS_EX_RTLREADING        = 0x00002000L,
-		WS_EX_STATICEDGE        = 0x00020000L,
-		WS_EX_TOOLWINDOW        = 0x00000080L,
-		WS_EX_TOPMOST           = 0x00000008L,
-		WS_EX_TRANSPARENT       = 0x00000020L,
-		WS_EX_WINDOWEDGE        = 0x00000100L	,
+		WS_EX_RIGHT             = 0x00001000,
+		WS_EX_RIGHTSCROLLBAR    = 0x00000000,
+		WS_EX_RTLREADING        = 0x00002000,
+		WS_EX_STATICEDGE        = 0x00020000,
+		WS_EX_TOOLWINDOW        = 0x00000080,
+		WS_EX_TOPMOST           = 0x00000008,
+		WS_EX_TRANSPARENT       = 0x00000020,
+		WS_EX_WINDOWEDGE        = 0x00000100	,
 	}
 	//取出/取入 窗口的属性
 	private enum SetTargets : int {

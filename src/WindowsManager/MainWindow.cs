@@ -481,9 +481,12 @@ namespace WindowsManager
                 if (wnd != null && wnd.Exist)
                 {
                     // The icon is taken from the program file, not from the window, and is written
-                    // through a bitmap.
-                    var icon = System.Drawing.Icon.ExtractAssociatedIcon(wnd.ModuleFileName);
-                    icon.ToBitmap().Save(save.FileName, ImageFormat.Icon);
+                    // in the icon file format.
+                    using (var icon = System.Drawing.Icon.ExtractAssociatedIcon(wnd.ModuleFileName))
+                    using (var file = System.IO.File.Create(save.FileName))
+                    {
+                        icon.Save(file);
+                    }
                 }
             }
         }
