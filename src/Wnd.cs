@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design;
 using System.Diagnostics;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Text;
 using System.Drawing.Imaging;
@@ -103,7 +102,7 @@ class Wnd {
 			// Titles longer than 127 characters come back truncated; an empty title and a failed
 			// call both give an empty string.
 			sb.Capacity = 128;
-			if(GetWindowText(Handle, sb, sb.Capacity)==0) return String.Empty; ;
+			if(GetWindowText(Handle, sb, sb.Capacity)==0) return String.Empty;
 			return sb.ToString();
 		}
 		set { SetWindowText(Handle,value); }
@@ -114,7 +113,7 @@ class Wnd {
 			sb.Capacity = 128;
 			// RealGetWindowClass is used instead of GetClassName; names longer than 127 characters
 			// are truncated.
-			if(RealGetWindowClass(Handle, sb, (uint)sb.Capacity)==0) return String.Empty; ;
+			if(RealGetWindowClass(Handle, sb, (uint)sb.Capacity)==0) return String.Empty;
 			return sb.ToString();
 		}
 	}
@@ -207,8 +206,8 @@ class Wnd {
 		set {
 			// NOMOVE and NOSIZE make the passed coordinates ignored; only the z-order changes, and
 			// NOACTIVATE leaves focus where it was.
-			if(value && !TopMost && SetWindowPos(Handle,new IntPtr((int)zorderoptions.HWND_TOPMOST),Left,Top,Width,Height,
-				SetWndPosOptions.SWP_NOACTIVATE| SetWndPosOptions.SWP_NOMOVE| SetWndPosOptions.SWP_NOSIZE| SetWndPosOptions.SWP_SHOWWINDOW)==0) return	;
+			if(value && !TopMost) SetWindowPos(Handle,new IntPtr((int)zorderoptions.HWND_TOPMOST),Left,Top,Width,Height,
+				SetWndPosOptions.SWP_NOACTIVATE| SetWndPosOptions.SWP_NOMOVE| SetWndPosOptions.SWP_NOSIZE| SetWndPosOptions.SWP_SHOWWINDOW);
 			if(!value && TopMost) SetWindowPos(Handle,new IntPtr((int)zorderoptions.HWND_NOTOPMOST),Left,Top,Width,Height,
 				SetWndPosOptions.SWP_NOACTIVATE| SetWndPosOptions.SWP_NOMOVE| SetWndPosOptions.SWP_NOSIZE| SetWndPosOptions.SWP_SHOWWINDOW);
 		}
@@ -239,7 +238,7 @@ class Wnd {
 			if((IntPtr.Size==8 ? SetWindowLongPtr(Handle,SetTargets.GWL_EXSTYLE,newstyle) : SetWindowLong(Handle,SetTargets.GWL_EXSTYLE,newstyle))==IntPtr.Zero && Marshal.GetLastWin32Error()!=0) return;
 			// The alpha byte is 255 minus the percentage scaled to 0..255 with integer division,
 			// e.g. value 50 gives 255*50/100 = 127 and alpha 128.
-			SetLayeredWindowAttributes(Handle,(UInt32)0,(Byte)((255-(Int32)(255*value/100))),LayeringOptions.LWA_ALPHA);
+			SetLayeredWindowAttributes(Handle,0,(Byte)(255-255*value/100),LayeringOptions.LWA_ALPHA);
 		}
 	}
 	public Windows.Media.Imaging.BitmapImage Logo {
