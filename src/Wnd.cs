@@ -162,7 +162,7 @@ class Wnd {
 		get { if(IsWindowVisible(Handle)==0) return false; return true; }
 		set {
 			// ShowWindow is only called when the state actually differs.
-			if(value && !Visible) ShowWindow(Handle,showflag.SW_UNHIDE);
+			if(value && !Visible) ShowWindow(Handle,showflag.SW_SHOWNA);
 			if(!value && Visible) ShowWindow(Handle,showflag.SW_HIDE);
 		}
 	}
@@ -274,7 +274,7 @@ class Wnd {
 	}
 
 	// 显示/隐藏状态参数
-	private enum showflag : int { SW_HIDE = 0, SW_UNHIDE = 8, SW_MAXIMIZE = 3, SW_SHOWMINNOACTIVE = 7, SW_RESTORE = 9, SW_SHOWDEFAULT = 10, }
+	private enum showflag : int { SW_HIDE = 0, SW_SHOWNA = 8, SW_MAXIMIZE = 3, SW_SHOWMINNOACTIVE = 7, SW_RESTORE = 9, SW_SHOWDEFAULT = 10, }
 
 	// 窗口Z序参数
 	private enum zorderoptions : int { HWND_BOTTOM = 1, HWND_NOTOPMOST = -2, HWND_TOP = 0, HWND_TOPMOST = -1, }
