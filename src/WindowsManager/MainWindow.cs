@@ -22,7 +22,7 @@ namespace WindowsManager
     public partial class MainWindow : Window
     {
         ObservableCollection<Wnd> WndsList;
-        Boolean SCR = false;
+        Boolean ListChanged = false;
         Boolean ContinueUpdate = true;
         String OldText = String.Empty;
 
@@ -30,13 +30,13 @@ namespace WindowsManager
         {
             InitializeComponent();
 
-            WndsList = new ObservableCollection<Wnd>(Wnd.GetWnds().Where(w => F(w)));
-            SetB();
+            WndsList = new ObservableCollection<Wnd>(Wnd.GetWnds().Where(w => Filter(w)));
+            SetBindings();
             lstbxWnds.Items.SortDescriptions.Add(new SortDescription("ProcessID", ListSortDirection.Ascending));
             lstbxWnds.Items.SortDescriptions.Add(new SortDescription("ThreadID", ListSortDirection.Ascending));
         }
 
-        private Boolean F(Wnd w)
+        private Boolean Filter(Wnd w)
         {
             // Wraps this tool's own handle so its ProcessID can be compared; every branch below
             // drops windows of this process, so the tool never lists itself.
@@ -75,10 +75,10 @@ namespace WindowsManager
         {
             // Walks backwards so RemoveAt does not shift the items that have not been checked yet.
             for (int i = WndsList.Count - 1; i >= 0; i--)
-                if (!F(WndsList[i]))
+                if (!Filter(WndsList[i]))
                 {
                     WndsList.RemoveAt(i);
-                    SCR = true;
+                    ListChanged = true;
                 }
 
             // Adds windows that now pass the filter. Contains compares with Wnd's own equality, so
@@ -86,19 +86,19 @@ namespace WindowsManager
             // of the same window as equal.
             foreach (var w in Wnd.GetWnds())
             {
-                if (F(w) && !WndsList.Contains(w))
+                if (Filter(w) && !WndsList.Contains(w))
                 {
                     this.WndsList.Add(w);
-                    SCR = true;
+                    ListChanged = true;
                 }
             }
 
             // Scrolls only after the list changed. Adding or removing items under the sort can
             // move the selected item out of view.
-            if (SCR)
+            if (ListChanged)
             {
                 lstbxWnds.ScrollIntoView(lstbxWnds.SelectedItem);
-                SCR = false;
+                ListChanged = false;
             }
         }
 
@@ -106,7 +106,7 @@ namespace WindowsManager
         /// Pushes the selected window's current state into the detail controls on every polling
         /// pass.
         /// </summary>
-        private void ObservStatue()
+        private void ObserveStatus()
         {
             var wnd = lstbxWnds.SelectedItem as Wnd;
 
@@ -141,7 +141,7 @@ namespace WindowsManager
         /// Sets up every binding in code. The detail fields bind by path only and resolve against
         /// gridStatus's DataContext.
         /// </summary>
-        private void SetB()
+        private void SetBindings()
         {
             // Links the transparency text box to the slider rather than to the window. Typed text
             // reaches the slider only when UpdateSource is called explicitly, on Return.
@@ -438,7 +438,7 @@ namespace WindowsManager
             while (ContinueUpdate)
             {
                 UpdateWndsList();
-                ObservStatue();
+                ObserveStatus();
                 App.DoEvents();
             }
         }
